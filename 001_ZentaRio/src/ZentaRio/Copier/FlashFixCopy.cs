@@ -57,9 +57,7 @@ namespace ZentaRio.Copier
 
             if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
             {
-                // When nothing was found, sourcePath is null here, so the exception carries no
-                // file name.
-                throw new FileNotFoundException("FlashFixGARDENIA.ocx not found.", sourcePath);
+                throw new FileNotFoundException("FlashFixGARDENIA.ocx not found.", fileName);
             }
 
             string destinationPath = Path.Combine(destinationDir, fileName);

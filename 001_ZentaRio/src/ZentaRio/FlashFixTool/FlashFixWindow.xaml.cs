@@ -67,8 +67,8 @@ namespace ZentaRio.FlashFixTool
 
                 case "btnFixFlashStep2":
                     FlashFixStep2();
-                    // The success box appears as soon as FlashFixStep2 returns; the elevated
-                    // regsvr32 call it started is not waited on.
+                    // FlashFixStep2 returns once the elevated regsvr32 call has exited, so the
+                    // success box follows the registration.
                     if (MessageBox.Show("Please restart GARDENIA Neuroscience Launcher.", "Success", MessageBoxButton.OK, MessageBoxImage.Information) == MessageBoxResult.OK)
                     {
                         // The caller is told to close before the restart, because the process is
@@ -118,6 +118,7 @@ namespace ZentaRio.FlashFixTool
             process.StartInfo.Verb = "runas";
             process.StartInfo.Arguments = "/c " + cmdFlashUninstaller;
             process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            process.EnableRaisingEvents = true;
             process.Exited += OnFlashUninstallerExited;
             process.Start();
         }
@@ -144,7 +145,7 @@ namespace ZentaRio.FlashFixTool
             processInfo.Verb = "runas";
             processInfo.Arguments = "/c " + cmdFlashUninstaller;
             processInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            Process.Start(processInfo);
+            Process.Start(processInfo)?.WaitForExit();
         }
 
         private void CopyFlashFixOcx()
