@@ -13,6 +13,7 @@ namespace DorviRex
              if (!LicenseChecker.IsLicensed("dorvirex"))
              {
                  LicenseChecker.ShowLicenseError("DorviRex");
+                 StartupUri = null;
                  Shutdown();
                  return;
              }
