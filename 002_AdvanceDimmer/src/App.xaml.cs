@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Advance_Dimmer
+{
+    public partial class App : Application
+    {
+    }
+}
