@@ -21,7 +21,7 @@ namespace AudioSwitcher.AudioApi.CoreAudio
     {
         private readonly MMDevice device;
 
-        public CoreAudioDevice(MMDevice device)
+        internal CoreAudioDevice(MMDevice device)
         {
             this.device = device;
         }
