@@ -161,6 +161,13 @@ namespace Advance_Dimmer
 
             if (IsDefault)
             {
+                if (ts != null)
+                {
+                    // Back to the default rate: stop the timed task and poll on each frame again.
+                    StopInputReceiving();
+                    ts = null;
+                    CompositionTarget.Rendering += OnRenderUpdate;
+                }
                 return;
             }
 
@@ -217,6 +224,8 @@ namespace Advance_Dimmer
             try
             {
                 fps = int.Parse(textBoxFps.Text);
+                // A rate of zero keeps the default, as an empty field does.
+                IsDefault = fps <= 0;
             }
             catch (Exception)
             {
@@ -236,9 +245,10 @@ namespace Advance_Dimmer
 
             textUpdating.Text = "Updating ...";
             Task.Delay(1000).ContinueWith(_ => {
-                Update();
                 this.Dispatcher.Invoke(() =>
                 {
+                    // On the UI thread, so two quick applies can't both replace the token source.
+                    Update();
                     Server.ApiReceiver.GetInstance().UpdateValues(threshold, cbInputs.IndexOf(SelectedInput) , cbConditions.IndexOf(SelectedCondition));
 
                     if (fps > 0)
@@ -303,7 +313,7 @@ namespace Advance_Dimmer
         }
         private void FloatValidationTextBox(object sender, TextCompositionEventArgs e)
         {
-            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("[+-]? ([0 - 9]*[.])?[0-9]+");
+            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("[^0-9.+-]+");
             e.Handled = regex.IsMatch(e.Text);
         }
 

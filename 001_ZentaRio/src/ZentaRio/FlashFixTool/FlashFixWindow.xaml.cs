@@ -1,5 +1,6 @@
 using ZentaRio.Copier;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
@@ -61,12 +62,19 @@ namespace ZentaRio.FlashFixTool
                             MessageBoxButton.OK,
                             MessageBoxImage.Information) == MessageBoxResult.OK)
                     {
-                        FlashFixStep1();
+                        try
+                        {
+                            FlashFixStep1();
+                        }
+                        catch (Win32Exception)
+                        {
+                            // The elevation prompt was declined, so nothing was started.
+                        }
                     }
                     break;
 
                 case "btnFixFlashStep2":
-                    FlashFixStep2();
+                    if (!TryFlashFixStep2()) break;
                     // FlashFixStep2 returns once the elevated regsvr32 call has exited, so the
                     // success box follows the registration.
                     if (MessageBox.Show("Please restart GARDENIA Neuroscience Launcher.", "Success", MessageBoxButton.OK, MessageBoxImage.Information) == MessageBoxResult.OK)
@@ -126,7 +134,25 @@ namespace ZentaRio.FlashFixTool
         private void OnFlashUninstallerExited(object sender, EventArgs e)
         {
             // Continue with Step 2 after the uninstaller closes.
-            FlashFixStep2();
+            TryFlashFixStep2();
+        }
+
+        /// <summary>
+        /// Runs Step 2 and shows why it failed rather than letting the exception end the app: the
+        /// elevation prompt was declined, or the OCX could not be written without administrator rights.
+        /// </summary>
+        private bool TryFlashFixStep2()
+        {
+            try
+            {
+                FlashFixStep2();
+                return true;
+            }
+            catch (Exception ex) when (ex is Win32Exception || ex is UnauthorizedAccessException)
+            {
+                MessageBox.Show(ex.Message, "Step-2 failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
+            }
         }
 
         private void FlashFixStep2()
