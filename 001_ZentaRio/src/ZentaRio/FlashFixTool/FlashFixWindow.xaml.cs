@@ -13,7 +13,7 @@ namespace ZentaRio.FlashFixTool
     {
         Action<string> onResponse;
         FlashFixCopy flashFixCopy;
-        static FlashFixWindow _messageBox;
+        static FlashFixWindow _dialog;
 
         private FlashFixWindow(Action<string> onResponse)
         {
@@ -22,13 +22,13 @@ namespace ZentaRio.FlashFixTool
             flashFixCopy = new FlashFixCopy();
             // Set here rather than only in Open, so a window built by StartupUri through the
             // parameterless constructor is also the one that CloseMe and BtnCloseDialog close.
-            _messageBox = this;
+            _dialog = this;
         }
 
         public static void Open(Action<string> onResponse)
         {
-            _messageBox = new FlashFixWindow(onResponse);
-            _messageBox.ShowDialog();
+            _dialog = new FlashFixWindow(onResponse);
+            _dialog.ShowDialog();
         }
 
         /// <summary>
@@ -163,13 +163,13 @@ namespace ZentaRio.FlashFixTool
             string destinationOcxPath = flashFixCopy.GetDestinationPath();
             // The regsvr32 under SysWOW64 is the 32-bit one, so the control is registered in the
             // 32-bit registry view.
-            string cmdFlashUninstaller = "C:\\Windows\\SysWOW64\\regsvr32.exe \"" + destinationOcxPath + "\"";
+            string cmdRegisterOcx = "C:\\Windows\\SysWOW64\\regsvr32.exe \"" + destinationOcxPath + "\"";
 
             processInfo.UseShellExecute = true;
             processInfo.WorkingDirectory = "C:\\Windows\\System32";
             processInfo.FileName = "C:\\Windows\\System32\\cmd.exe";
             processInfo.Verb = "runas";
-            processInfo.Arguments = "/c " + cmdFlashUninstaller;
+            processInfo.Arguments = "/c " + cmdRegisterOcx;
             processInfo.WindowStyle = ProcessWindowStyle.Hidden;
             Process.Start(processInfo)?.WaitForExit();
         }
@@ -186,13 +186,13 @@ namespace ZentaRio.FlashFixTool
 
         private void CloseMe()
         {
-            _messageBox?.Close();
+            _dialog?.Close();
         }
 
         private void BtnCloseDialog(object sender, RoutedEventArgs e)
         {
-            if (_messageBox != null)
-                _messageBox.Close();
+            if (_dialog != null)
+                _dialog.Close();
         }
 
         /// <summary>
