@@ -113,9 +113,9 @@ namespace Advance_Dimmer
         {
             cbAudioSources.Clear();
             var controller = new CoreAudioController();
-            var defaultPlaybackDevice = controller.GetPlaybackDevices().ToList();
+            var playbackDevices = controller.GetPlaybackDevices().ToList();
             
-            foreach(CoreAudioDevice device in  defaultPlaybackDevice)
+            foreach(CoreAudioDevice device in  playbackDevices)
             {
                 cbAudioSources.Add(new ComboBoxItem() { Content = device.State+ " - "+device.FullName, DataContext = device });
             }
@@ -520,7 +520,7 @@ namespace Advance_Dimmer
 
             if (listener != null)
             {
-                double value = (double)e.NewValue / 255;
+                double value = e.NewValue / 255;
                 listener.OnOpacityChanged(value);
 
             }
